@@ -156,7 +156,7 @@ internal static class Launcher
     {
         try
         {
-            string local = Path.Combine(@"C:\PeltaTroData", System.Security.Principal.WindowsIdentity.GetCurrent().User.Value), root = Path.Combine(local, ProductId);
+            string local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PeltaTroData", System.Security.Principal.WindowsIdentity.GetCurrent().User.Value), root = Path.Combine(local, ProductId);
             // Replaces the process-wide protocol set before any request is made.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             string engine = PrepareEngine(Path.Combine(local, "engines"));

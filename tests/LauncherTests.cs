@@ -25,8 +25,7 @@ public class LauncherTests : IDisposable
     public void Dispose()
     {
         SetEngine(engineHash, engineBytes);
-        // rm does not follow the links that the start test makes.
-        Process.Start("rm", "-rf " + folder).WaitForExit();
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
     }
 
     private static object Field(string name) => Launcher.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -48,6 +47,7 @@ public class LauncherTests : IDisposable
     {
         Process.Start("bash", Path.Combine(Top, "stubs/start") + " --install " + folder).WaitForExit();
         ProcessStartInfo start = new ProcessStartInfo("mono", Launcher.Assembly.Location) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true };
+        start.EnvironmentVariables["XDG_DATA_HOME"] = folder;
         foreach (string key in new[] { "ELECTRON_RUN_AS_NODE", "NODE_OPTIONS", "NODE_PATH" }) start.EnvironmentVariables[key] = "1";
         string line;
         using (Process launcher = Process.Start(start))
@@ -59,9 +59,9 @@ public class LauncherTests : IDisposable
         }
         Assert.NotNull(line);
         var seen = line.Split('\t').ToDictionary(part => part.Split('=')[0], part => part.Substring(part.IndexOf('=') + 1));
-        string data = Directory.GetDirectories(Path.Combine(folder, @"C:\PeltaTroData")).Single(), product = Path.Combine(data, (string)Field("ProductId"));
-        Assert.Equal(Path.Combine(product, "apps", (string)Field("AppHash")), Path.Combine(folder, seen["app"]));
-        Assert.True(File.Exists(Path.Combine(folder, seen["app"], "package.json")));
+        string data = Directory.GetDirectories(Path.Combine(folder, "PeltaTroData")).Single(), product = Path.Combine(data, (string)Field("ProductId"));
+        Assert.Equal(Path.Combine(product, "apps", (string)Field("AppHash")), seen["app"]);
+        Assert.True(File.Exists(Path.Combine(seen["app"], "package.json")));
         Assert.Equal("web-app", seen["name"]);
         Assert.Equal(Path.Combine(product, "userdata"), seen["profile"]);
         Assert.Equal(Path.Combine(data, "engines", (string)engineHash), seen["cwd"]);
